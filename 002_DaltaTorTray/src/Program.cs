@@ -99,7 +99,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     {
         try
         {
-            var exePath = Environment.ProcessPath;
+            var exePath = Application.ExecutablePath;
             if (string.IsNullOrWhiteSpace(exePath))
             {
                 return;
