@@ -111,7 +111,7 @@ internal sealed class WatchDogMonitor : IDisposable
         {
             lock (_sync)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
+                EnsureLogFile();
                 File.AppendAllText(LogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}");
             }
         }
