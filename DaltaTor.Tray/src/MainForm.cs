@@ -17,7 +17,7 @@ internal sealed class MainForm : Form
     public MainForm(WatchDogMonitor monitor)
     {
         _monitor = monitor;
-        Text = "DaltaTor v1.0.1";
+        Text = $"DaltaTor {Program.VersionText}";
         var iconPath = Path.Combine(AppContext.BaseDirectory, "Dog.ico");
         if (File.Exists(iconPath)) Icon = new Icon(iconPath);
         Width = 1080;
